@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace TrustLoginADConnector.Utils
+{
+    public class PasswordMaskingDestructuringPolicy : IDestructuringPolicy
+    {
+        public Boolean TryDestructure(Object value, ILogEventPropertyValueFactory propertyValueFactory, out LogEventPropertyValue result)
+        {
+            if (value == null)
+            {
+                result = null;
+                return false;
+            }
+            else
+            {
+                // Reflects over public properties only, so this policy builds the logged structure
+                // itself instead of letting Serilog's default destructuring run.
+                Type type = value.GetType();
+                var properties = type.GetProperties();
+                var maskedProperties = new Dictionary<string, LogEventPropertyValue>();
+
+                foreach (var prop in properties)
+                {
+                    var propValue = prop.GetValue(value);
+
+                    // Check if the property is related to "Password"
+                    if (prop.Name.ToLower().Contains("password"))
+                    {
+                        maskedProperties[prop.Name] = new ScalarValue("********");
+                    }
+                    else
+                    {
+                        // Non-password values still go through the factory with destructuring on,
+                        // so nested objects reach this policy again.
+                        maskedProperties[prop.Name] = propertyValueFactory.CreatePropertyValue(propValue, true);
+                    }
+                }
+
+                // A null type tag leaves the structure without a type name in the output.
+                result = new StructureValue(
+                maskedProperties.Select(kvp => new LogEventProperty(kvp.Key, kvp.Value)),
+                    null
+                );
+
+                return true;
+            }
+        }
+    }
+}
