@@ -116,15 +116,15 @@ namespace TrustLoginADConnector.Services
             // Initialize the LdapSearcher
             var ldapSearcher = new ADTools.LdapSearcher(
                 protocol: message.ldapContextParams.protocol,
-                hostName: message.ldapContextParams.hostname,
+                server: message.ldapContextParams.hostname,
                 port: message.ldapContextParams.port,
-                baseProp: message.ldapContextParams.baseProp,
-                userDn: message.ldapContextParams.userDn,
+                searchBase: message.ldapContextParams.baseProp,
+                username: message.ldapContextParams.userDn,
                 password: message.ldapContextParams.password
             );
 
             // Missing mappings become empty lists so the searcher always receives non-null lists.
-            var attributeMappings = new LdapAttributesMappings()
+            var attributeMappings = new ADTools.LdapAttributesMappings()
             {
                 FirstName = message.ldapAttributesMappings.firstName?.ToList() ?? new List<string>(),
                 LastName = message.ldapAttributesMappings.lastName?.ToList() ?? new List<string>(),
@@ -151,18 +151,18 @@ namespace TrustLoginADConnector.Services
                         // A non-empty static query takes precedence over the group DN; the DN is
                         // still copied into results for that term.
                         usersObservable = ldapSearcher.SearchUsersByStaticQuery(
-                            groupSearchQuery: groupSearchTerm.staticUserSearchQuery,
-                            attributesMapping: attributeMappings,
-                            countLimit: 1000
+                            staticQuery: groupSearchTerm.staticUserSearchQuery,
+                            mappings: attributeMappings,
+                            pageSize: 1000
                         );
                     }
                     else
                     {
-                        // Each term's search is capped at 1000 users.
+                        // No cap on the users found: LdapSearcher only logs pageSize and pages by 500.
                         usersObservable = ldapSearcher.SearchUsersInGroup(
-                            groupDn: groupSearchTerm.dn,
-                            attributesMapping: attributeMappings,
-                            countLimit: 1000
+                            groupDN: groupSearchTerm.dn,
+                            mappings: attributeMappings,
+                            pageSize: 1000
                         );
                     }
 
