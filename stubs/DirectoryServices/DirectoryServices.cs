@@ -6,6 +6,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
+using System.Reflection;
 using Novell.Directory.Ldap;
 
 namespace System.DirectoryServices
@@ -70,6 +72,8 @@ namespace System.DirectoryServices
                         SecureSocketLayer = AuthenticationType == AuthenticationTypes.Encryption,
                     };
                     opened.Connect(host, port);
+                    if (opened.SecureSocketLayer)
+                        ReaderStream.Wrap(opened);
                     try
                     {
                         opened.Bind(username, password);
@@ -171,5 +175,54 @@ namespace System.DirectoryServices
 
         public new List<object> this[string propertyName] =>
             TryGetValue(propertyName, out var values) ? values : [];
+    }
+
+    /// <summary>
+    /// Novell's reader thread ends the process when Disconnect disposes its TLS stream under a
+    /// pending read: Mono throws an ObjectDisposedException there, and the reader catches only
+    /// IOException. Its input stream is wrapped so that this failure comes as an IOException.
+    /// </summary>
+    class ReaderStream(Stream inner) : Stream
+    {
+        internal static void Wrap(LdapConnection ldapConnection)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            object conn = typeof(LdapConnection).GetField("conn", flags).GetValue(ldapConnection);
+            FieldInfo input = conn.GetType().GetField("in_Renamed", flags);
+            input.SetValue(conn, new ReaderStream((Stream)input.GetValue(conn)));
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            try
+            {
+                return inner.Read(buffer, offset, count);
+            }
+            catch (Exception e) when (e is not IOException)
+            {
+                throw new IOException("connection closed", e);
+            }
+        }
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position
+        {
+            get => throw new NotSupportedException();
+            set => throw new NotSupportedException();
+        }
+
+        public override void Flush() { }
+
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        public override void Write(byte[] buffer, int offset, int count) =>
+            throw new NotSupportedException();
+
+        public override void Close() => inner.Close();
     }
 }
