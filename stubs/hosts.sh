@@ -17,7 +17,7 @@ SMB="-s $DIR/samba/etc/smb.conf"
 
 stop() {
   for pid in samba.pid rabbitmq.pid epmd.pid; do
-    [ -f "$DIR/$pid" ] && kill "$(cat "$DIR/$pid")" 2>/dev/null || true
+    [ -f "$DIR/$pid" ] && pkill -F "$DIR/$pid" -x "samba|beam.smp|epmd" || true
   done
   sleep 2
   rm -rf "$DIR"
@@ -77,7 +77,7 @@ directory() {
   samba-tool group add Team $SMB > /dev/null
   samba-tool group addmembers Team bob,carol $SMB > /dev/null
   samba-tool group addmembers Staff alice,Team $SMB > /dev/null
-  samba $SMB -F --no-process-group -M single > "$DIR/log/samba.out" 2>&1 & echo $! > "$DIR/samba.pid"
+  samba $SMB -F --no-process-group -M single > "$DIR/log/samba.out" 2>&1 &
   for _ in $(seq 60); do
     ldapsearch -x -H ldap://127.0.0.1 -b "" -s base > /dev/null 2>&1 && break
     sleep 1

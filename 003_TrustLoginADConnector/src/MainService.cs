@@ -1,3 +1,4 @@
+using TrustLoginADConnector.Mq;
 using TrustLoginADConnector.Services;
 using Commons;
 using Serilog;
@@ -100,6 +101,8 @@ namespace TrustLoginADConnector
         protected override void OnStop()
         {
             Log.Information("TrustLoginADConnector is stopping...");
+            HeartbeatService.Instance().Stop();
+            MqConnection.Instance.Dispose();
         }
 
 
