@@ -72,8 +72,7 @@ namespace System.DirectoryServices
                         SecureSocketLayer = AuthenticationType == AuthenticationTypes.Encryption,
                     };
                     opened.Connect(host, port);
-                    if (opened.SecureSocketLayer)
-                        ReaderStream.Wrap(opened);
+                    ReaderStream.Wrap(opened);
                     try
                     {
                         opened.Bind(username, password);
@@ -178,9 +177,10 @@ namespace System.DirectoryServices
     }
 
     /// <summary>
-    /// Novell's reader thread ends the process when Disconnect disposes its TLS stream under a
-    /// pending read: Mono throws an ObjectDisposedException there, and the reader catches only
-    /// IOException. Its input stream is wrapped so that this failure comes as an IOException.
+    /// Novell's reader thread ends the process when Disconnect disposes its stream under a
+    /// pending read: Mono throws an ObjectDisposedException there (with TLS or without), and the
+    /// reader catches only IOException. Its input stream is wrapped so that this failure comes as
+    /// an IOException.
     /// </summary>
     class ReaderStream(Stream inner) : Stream
     {

@@ -36,17 +36,10 @@ namespace TrustLoginADConnector.Services {
 
                 SearchService searchService = new SearchService();
 
-                // Initialize throws if it was already called, so Start may succeed only once per
-                // process; the outer catch logs that.
                 MqConnection consumer = MqConnection.Instance;
-                consumer.Initialize(
-                    _credentials.Host,
-                    _credentials.VHost,
-                    _credentials.Username,
-                    _credentials.Password
-                    );
 
-                // Subscribe to the Messages stream
+                // Subscribe to the Messages stream before consuming starts, so that messages
+                // already waiting in the queue are not pushed to a stream with no subscriber.
                 consumer.Messages.Subscribe(
                     stringMessage => {
                         Log.Debug("Received stringMessage {@stringMessage}", stringMessage);
@@ -149,11 +142,20 @@ namespace TrustLoginADConnector.Services {
                             Log.Error("Error deserializing message: {@eStackTrace}", e.StackTrace);
                         }
                     });
+
+                // Initialize throws if it was already called, so Start may succeed only once per
+                // process; the outer catch logs that.
+                consumer.Initialize(
+                    _credentials.Host,
+                    _credentials.VHost,
+                    _credentials.Username,
+                    _credentials.Password
+                    );
             }
             catch (Exception e)
             {
-                // Catches connection or Initialize failures; Start then returns without a
-                // subscription and no messages are handled.
+                // Catches connection or Initialize failures; Start then returns without
+                // consuming and no messages are handled.
                 Log.Error("Error getting credentials: {@eMessage}", e.Message);
                 Log.Error("Error getting credentials: {@eStackTrace}", e.StackTrace);
             }      
