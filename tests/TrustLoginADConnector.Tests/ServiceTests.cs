@@ -21,7 +21,8 @@ namespace TrustLoginADConnector.Tests
             AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_TrustLoginADConnector/bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
         static readonly string LockFile = Path.Combine(Path.GetTempPath(), "trustlogin-test.lock");
-        public static readonly string LogDir = "/usr/share/TrustLoginADConnectorData/Logs";
+        public static readonly string LogDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TrustLoginADConnectorData", "Logs");
         public readonly IModel Channel;
         readonly IConnection connection;
 
