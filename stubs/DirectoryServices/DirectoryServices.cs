@@ -3,7 +3,6 @@
 // comes back as text (objectGUID too) and TLS is never used. This one does the LDAP work on
 // Novell.Directory.Ldap from Debian's libmono-ldap4.0-cil. It is built only when not on Windows.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
