@@ -72,7 +72,9 @@ directory() {
   seed_user bob Bob Brown bob@example.test Support 03-1111-0002 100-0002 Osaka Kita "2-2 Umeda"
   seed_user carol Carol Clark carol@example.test Support 03-1111-0003 100-0003 Kyoto Sakyo "3-3 Ginkaku"
   samba-tool user create searcher $USER_PASS $SMB > /dev/null
-  samba-tool user disable carol $SMB > /dev/null
+  # carol: disabled (2), and "sensitive, cannot be delegated" (0x100000)
+  printf 'dn: CN=Carol Clark,CN=Users,DC=example,DC=test\nchangetype: modify\nreplace: userAccountControl\nuserAccountControl: 1049090\n\n' \
+    >> "$DIR/attributes.ldif"
   samba-tool group add Staff $SMB > /dev/null
   samba-tool group add Team $SMB > /dev/null
   samba-tool group addmembers Team bob,carol $SMB > /dev/null

@@ -19,7 +19,7 @@ namespace ADTools
     {
         /// <summary>
         /// Exact userAccountControl values whose disabled bit (2) is set, each combined with other
-        /// common flags. A value not in this list counts as enabled, even when its disabled bit is
+        /// common flags. A value not in this list counts as disabled too when its disabled bit is
         /// set.
         /// </summary>
         static List<string> disabledAccountsCodesList =
@@ -115,8 +115,8 @@ namespace ADTools
             // bind or search failure is thrown out of Subscribe instead of being sent to OnError.
             return Observable.Create<FoundAdUser>(observer =>
             {
-                // Only "ldaps" (in any case) selects encryption. Any other protocol signs the
-                // traffic without encrypting it.
+                // Only "ldaps" (in any case) selects encryption. Any other protocol binds in the
+                // clear: Signing takes effect only together with Secure, which is not set.
                 bool verifySSLCertificate = _protocol.ToLower() == "ldaps";
                 string ldapPath = $"LDAP://{_server}:{_port}/{_searchBase}";
 
@@ -216,7 +216,8 @@ namespace ADTools
                                         || !disabledAccountsCodesList.Contains(
                                             result.Properties["userAccountControl"][0].ToString()
                                                 ?? ""
-                                        ),
+                                        )
+                                        && (Convert.ToInt32(result.Properties["userAccountControl"][0]) & 2) == 0,
                                     FirstName = SelectFirstNonEmptyFromAttributes(
                                         result,
                                         mappings.FirstName

@@ -80,11 +80,13 @@ namespace TrustLoginADConnector.Tests
                 logger.Information("Received {@request}", request);
                 logger.Information("Raw {message}", """{"user":"alice","nested":{"userPassword":"secret-2"}}""");
                 logger.Information("Given {password}", "secret-3");
+                logger.Information("Lists {@mappings}", new ADTools.LdapAttributesMappings { FirstName = ["givenName"] });
             }
             string log = File.ReadAllText(logFile);
             File.Delete(logFile);
             Assert.Contains("CN=alice", log);
             Assert.Contains("\"user\":\"alice\"", log);
+            Assert.Contains("\"FirstName\":[\"givenName\"]", log);
             Assert.DoesNotContain("secret-", log);
         }
     }

@@ -60,25 +60,32 @@ namespace TrustLoginADConnector.Mq {
             };
 
             connection = factory.CreateConnection();
-            channel = connection.CreateModel();
+            // The connection is closed again when the channel or the consumer cannot be set up,
+            // so a failed Initialize leaves no connection open.
+            try {
+                channel = connection.CreateModel();
 
-            EventingBasicConsumer consumer = new EventingBasicConsumer(channel);
+                EventingBasicConsumer consumer = new EventingBasicConsumer(channel);
 
-            // Each delivery is decoded as UTF-8 and pushed synchronously to subscribers on the
-            // consumer's thread.
-            consumer.Received += (model, ea) => {
-                byte[] body = ea.Body.ToArray();
-                string message = Encoding.UTF8.GetString(body);
+                // Each delivery is decoded as UTF-8 and pushed synchronously to subscribers on the
+                // consumer's thread.
+                consumer.Received += (model, ea) => {
+                    byte[] body = ea.Body.ToArray();
+                    string message = Encoding.UTF8.GetString(body);
 
-                // Push the received message to the Subject stream
-                messageSubject.OnNext(message);
-            };
-            // With autoAck the broker drops the message on delivery, so a message whose processing
-            // fails is not redelivered.
-            channel.BasicConsume(
-                queue: "connector.inbound",
-                autoAck: true,
-                consumer: consumer);
+                    // Push the received message to the Subject stream
+                    messageSubject.OnNext(message);
+                };
+                // With autoAck the broker drops the message on delivery, so a message whose processing
+                // fails is not redelivered.
+                channel.BasicConsume(
+                    queue: "connector.inbound",
+                    autoAck: true,
+                    consumer: consumer);
+            } catch {
+                connection.Dispose();
+                throw;
+            }
 
             // Set only after consuming starts; if connecting throws, the flag stays false and
             // Initialize can be tried again.

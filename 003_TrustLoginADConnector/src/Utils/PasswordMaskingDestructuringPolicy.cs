@@ -10,17 +10,20 @@ namespace TrustLoginADConnector.Utils
     {
         public Boolean TryDestructure(Object value, ILogEventPropertyValueFactory propertyValueFactory, out LogEventPropertyValue result)
         {
-            if (value == null)
+            // Collections are left to Serilog, which logs their elements; each element comes
+            // back to this policy.
+            if (value == null || value is System.Collections.IEnumerable)
             {
                 result = null;
                 return false;
             }
             else
             {
-                // Reflects over public properties only, so this policy builds the logged structure
-                // itself instead of letting Serilog's default destructuring run.
+                // Reflects over readable public properties without index parameters only, so this
+                // policy builds the logged structure itself instead of letting Serilog's default
+                // destructuring run.
                 Type type = value.GetType();
-                var properties = type.GetProperties();
+                var properties = type.GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0);
                 var maskedProperties = new Dictionary<string, LogEventPropertyValue>();
 
                 foreach (var prop in properties)

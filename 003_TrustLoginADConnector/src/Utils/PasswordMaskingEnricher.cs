@@ -68,7 +68,7 @@ namespace TrustLoginADConnector.Utils
                         string sanitizedValue = p.Name.ToLower().Contains("password")
                             ? $"\"{MaskValue}\"" // Wrap the mask value in quotes
                             : MaskPasswordsInJsonElement(p.Value);
-                        return $"\"{p.Name}\":{sanitizedValue}";
+                        return $"{JsonSerializer.Serialize(p.Name)}:{sanitizedValue}";
                     }))}}}"; 
 
                 case JsonValueKind.Array:
