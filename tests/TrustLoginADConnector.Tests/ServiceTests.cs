@@ -18,7 +18,7 @@ namespace TrustLoginADConnector.Tests
     public sealed class RunningService : IDisposable
     {
         public static readonly string ExeDir = Path.GetFullPath(Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_TrustLoginADConnector/bin",
+            AppDomain.CurrentDomain.BaseDirectory, "../../../../../TrustLoginADConnector/bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
         static readonly string LockFile = Path.Combine(Path.GetTempPath(), "trustlogin-test.lock");
         public static readonly string LogDir = Path.Combine(
