@@ -36,7 +36,7 @@ namespace ADTools
                         ? AuthenticationTypes.Encryption
                         : AuthenticationTypes.Signing;
                     // Forces the bind
-                    object nativeObject = entry.NativeObject;
+                    _ = entry.NativeObject;
                     return true;
                 }
             }

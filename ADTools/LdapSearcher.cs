@@ -142,7 +142,7 @@ namespace ADTools
                     }
 
                     // Test the connection
-                    object nativeObject = entry.NativeObject;
+                    _ = entry.NativeObject;
                     Log.Debug("Bind successful");
                     using (var searcher = new DirectorySearcher(entry))
                     {

@@ -40,7 +40,7 @@ namespace TrustLoginADConnector.Services
             LogLevel = configKeyValuePairs.TryGetValue("LOG_LEVEL", out var logLevel) ? logLevel : "INFO",
             AuthDcProtocol = configKeyValuePairs.TryGetValue("AUTH_DC_PROTOCOL", out var authDcProtocol) ? authDcProtocol : null,
             AuthDcHost = configKeyValuePairs.TryGetValue("AUTH_DC_HOST", out var authDcHost) ? authDcHost : null,
-            AuthDcPort = configKeyValuePairs.TryGetValue("AUTH_DC_PORT", out var authDcPort) ? int.Parse(authDcPort) : (int?)null,
+            AuthDcPort = configKeyValuePairs.TryGetValue("AUTH_DC_PORT", out var authDcPort) ? int.Parse(authDcPort) : null,
             ConnectorVersion = version
         };
     }

@@ -38,7 +38,7 @@ namespace TrustLoginADConnector.Services {
             _timer.Stop();
         }
 
-        private void SendHeartbeat(object? p, ElapsedEventArgs e) {
+        private void SendHeartbeat(object? sender, ElapsedEventArgs e) {
             Log.Debug($"Sending heartbeat message...");
 
             String queue = "connector.outbound";

@@ -104,7 +104,7 @@ namespace TrustLoginADConnector.Services {
 
                                                     case SearchOperationCompleteMessage searchOperationCompleteMessage:
                                                         string jsonSearchOperationCompleteMessage = JsonSerializer.Serialize(searchOperationCompleteMessage);
-                                                        Log.Debug("Serialized jsonSearchOperationCompleteMessage: {@jsonStructuralUpdateMessage}", jsonSearchOperationCompleteMessage);
+                                                        Log.Debug("Serialized jsonSearchOperationCompleteMessage: {@jsonSearchOperationCompleteMessage}", jsonSearchOperationCompleteMessage);
                                                         MqSender.Send(jsonSearchOperationCompleteMessage, searchOperationRequestMessage.specificQueueName);
                                                         break;
                                                     default:

@@ -18,10 +18,10 @@ namespace TrustLoginADConnector.Services
         {
             Serilog.Log.Debug("MqSender#Send(AuthResponseMessage message) {@message}", message);
 
-            var jsonHeartBeatMessage = JsonSerializer.Serialize(message);
-            Serilog.Log.Debug("jsonHeartBeatMessage {@jsonHeartBeatMessage}", jsonHeartBeatMessage);
+            var jsonAuthResponseMessage = JsonSerializer.Serialize(message);
+            Serilog.Log.Debug("jsonAuthResponseMessage {@jsonAuthResponseMessage}", jsonAuthResponseMessage);
 
-            var body = Encoding.UTF8.GetBytes(jsonHeartBeatMessage);
+            var body = Encoding.UTF8.GetBytes(jsonAuthResponseMessage);
 
             var properties = Mq.MqConnection.Instance.Channel.CreateBasicProperties();
             properties.ContentType = "application/json";

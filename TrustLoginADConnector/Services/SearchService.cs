@@ -54,7 +54,7 @@ namespace TrustLoginADConnector.Services
                         {
                             // Sent only after every group search completes, so the count covers
                             // all terms; with no terms or no users it reports 0.
-                            observer.OnNext((BaseMessage) new SearchOperationCompleteMessage
+                            observer.OnNext(new SearchOperationCompleteMessage
                             {
                                 type = "SearchOperationCompleteMessage",
                                 totalCountOfSentUsers = count,
@@ -172,13 +172,12 @@ namespace TrustLoginADConnector.Services
                         // Process the actual search results for the current groupSearchTerm
                         Serilog.Log.Debug("Found user: {@foundAdUser}, DN: {@dn}", foundUser, groupSearchTerm.dn);
                         
-                        var result = new FoundADUserAndMatchCriteriaIDList
+                        return new FoundADUserAndMatchCriteriaIDList
                         {
                             foundAdUser = foundUser,
                             dn = groupSearchTerm.dn,
                             matchCriteriaIDList = groupSearchTerm.matchCriteriaIdList
                         };
-                        return result;
                     });
                 },
                     (term, foundUser) => foundUser
